@@ -33,6 +33,8 @@ namespace MELDEDEX
 
         private ProgressEventHandler ProgressEvent;
 
+        private string _remoteFileName;
+
         public delegate void ProgressEventHandler(int Percent, double BytesTransferred, double BytesTotal);
 
         public string Host
@@ -172,6 +174,7 @@ namespace MELDEDEX
             try
             {
                 _lastError = "";
+                _ftp?.Dispose();
                 _ftp = new FtpClient(Host, User, Password, 0, null, null);
                 _ftp.Port = Port;
                 _ftp.Config.EncryptionMode = FtpEncryptionMode.Explicit;
@@ -228,7 +231,7 @@ namespace MELDEDEX
                         return result;
                     }
 
-                    string fileName = Path.GetFileName(path);
+                    string fileName = _remoteFileName ?? Path.GetFileName(path);
                     string remotePath = RemoteFolder.TrimEnd(new char[1] { '/' }) + "/" + fileName;
 
                     var localInfo = new FileInfo(path);
@@ -795,9 +798,13 @@ namespace MELDEDEX
         public bool UploadFile(string LocalFile, string RemoteFile)
         {
             string[] file = new string[] { LocalFile };
-            string remoteFolder = RemoteFile.Substring(0, RemoteFile.LastIndexOf("/"));
+            int slash = RemoteFile.LastIndexOf("/");
+            string remoteFolder = slash < 0 ? "." : RemoteFile.Substring(0, slash);
 
-            return UploadFiles(ref file, remoteFolder);
+            _remoteFileName = RemoteFile.Substring(slash + 1);
+            bool result = UploadFiles(ref file, remoteFolder);
+            _remoteFileName = null;
+            return result;
         }
 
         //Descarga un solo archivo indicando RemoteFile y LocalFile

@@ -89,13 +89,18 @@ namespace MELDEDEX.Tests
         }
 
         [Fact]
-        public void UploadFile_PutsFileInRemoteFolder()
+        public void UploadFile_StoresUnderRemoteName()
         {
             string local = WriteFile(Path.Combine(_server.Local, "uno", "uno.txt"), 20);
             Directory.CreateDirectory(OnServer("uno"));
 
-            Assert.True(_client.UploadFile(local, "/uno/uno.txt"), _client.LastError);
-            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(OnServer("uno/uno.txt")));
+            Assert.True(_client.UploadFile(local, "/uno/otro.txt"), _client.LastError);
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(OnServer("uno/otro.txt")));
+            Assert.False(File.Exists(OnServer("uno/uno.txt")));
+
+            Assert.True(_client.ChangeDirectory("/uno"));
+            Assert.True(_client.UploadFile(local, "suelto.txt"), _client.LastError);
+            Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(OnServer("uno/suelto.txt")));
         }
 
         [Fact]
