@@ -192,8 +192,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -220,8 +219,7 @@ namespace MELDEDEX
             {
                 _lastError = "";
                 LastFile = "";
-                string[] localFiles = LocalFiles;
-                foreach (string path in localFiles)
+                foreach (string path in LocalFiles)
                 {
                     LastFile = path;
                     if (!File.Exists(path))
@@ -289,8 +287,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = "Error procesando " + LastFile + ": " + exception.Message;
+                _lastError = "Error procesando " + LastFile + ": " + ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -310,8 +307,7 @@ namespace MELDEDEX
             {
                 _lastError = "";
                 LastFile = "";
-                string[] array = RemoteFiles;
-                foreach (string text in array)
+                foreach (string text in RemoteFiles)
                 {
                     LastFile = text;
                     if (!_ftp.FileExists(text))
@@ -375,8 +371,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = "Error procesando " + LastFile + ": " + exception.Message;
+                _lastError = "Error procesando " + LastFile + ": " + ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -399,8 +394,7 @@ namespace MELDEDEX
                 _lastError = "";
                 FtpListItem[] array = _ftp.GetListing(RemoteFolder);
                 ArrayList arrayList = new ArrayList();
-                FtpListItem[] array2 = array;
-                foreach (FtpListItem ftpListItem in array2)
+                foreach (FtpListItem ftpListItem in array)
                 {
                     if (ftpListItem.Type == FtpObjectType.File)
                     {
@@ -413,8 +407,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = null;
                 ProjectData.ClearProjectError();
             }
@@ -443,8 +436,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -463,8 +455,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -496,8 +487,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -542,8 +532,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -566,8 +555,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -590,8 +578,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -622,8 +609,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -653,8 +639,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -676,8 +661,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -699,8 +683,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = -1L;
                 ProjectData.ClearProjectError();
             }
@@ -722,8 +705,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = "";
                 ProjectData.ClearProjectError();
             }
@@ -753,8 +735,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -785,8 +766,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -862,8 +842,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
@@ -910,8 +889,7 @@ namespace MELDEDEX
             catch (Exception ex)
             {
                 ProjectData.SetProjectError(ex);
-                Exception exception = ex;
-                _lastError = exception.Message;
+                _lastError = ex.Message;
                 result = false;
                 ProjectData.ClearProjectError();
             }
