@@ -235,12 +235,12 @@ namespace MELDEDEX
                     var localInfo = new FileInfo(path);
                     double expectedSize = localInfo.Length;
 
-                    Action<FtpProgress> obj = delegate (FtpProgress p)
+                    Action<FtpProgress> progress = delegate (FtpProgress p)
                     {
-                        ProgressEventHandler progressEvent2 = ProgressEvent;
-                        if (progressEvent2 != null)
+                        ProgressEventHandler handler = ProgressEvent;
+                        if (handler != null)
                         {
-                            progressEvent2(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
+                            handler(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
                         }
                     };
 
@@ -250,7 +250,7 @@ namespace MELDEDEX
                         FtpRemoteExists.Overwrite,
                         false,
                         FtpVerify.None | FtpVerify.Retry,
-                        obj
+                        progress
                     );
 
                     if (uploadStatus != FtpStatus.Success)
@@ -307,57 +307,57 @@ namespace MELDEDEX
             {
                 _lastError = "";
                 LastFile = "";
-                foreach (string text in RemoteFiles)
+                foreach (string remoteFile in RemoteFiles)
                 {
-                    LastFile = text;
-                    if (!_ftp.FileExists(text))
+                    LastFile = remoteFile;
+                    if (!_ftp.FileExists(remoteFile))
                     {
-                        _lastError = "No existe el archivo remoto: " + text;
+                        _lastError = "No existe el archivo remoto: " + remoteFile;
                         result = false;
                         return result;
                     }
 
-                    string text2 = text.Substring(checked(text.LastIndexOf("/") + 1));
-                    string text3 = Path.Combine(LocalFolder, text2);
+                    string fileName = remoteFile.Substring(checked(remoteFile.LastIndexOf("/") + 1));
+                    string localPath = Path.Combine(LocalFolder, fileName);
 
-                    double expectedSize = _ftp.GetFileSize(text, -1L);
+                    double expectedSize = _ftp.GetFileSize(remoteFile, -1L);
 
-                    Action<FtpProgress> obj = delegate (FtpProgress p)
+                    Action<FtpProgress> progress = delegate (FtpProgress p)
                     {
-                        ProgressEventHandler progressEvent2 = ProgressEvent;
-                        if (progressEvent2 != null)
+                        ProgressEventHandler handler = ProgressEvent;
+                        if (handler != null)
                         {
-                            progressEvent2(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
+                            handler(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
                         }
                     };
 
                     FtpStatus downloadStatus = _ftp.DownloadFile(
-                        text3,
-                        text,
+                        localPath,
+                        remoteFile,
                         FtpLocalExists.Overwrite,
                         FtpVerify.None | FtpVerify.Retry,
-                        obj
+                        progress
                     );
                     if (downloadStatus != FtpStatus.Success)
                     {
-                        _lastError = "Falló la descarga de: " + text;
+                        _lastError = "Falló la descarga de: " + remoteFile;
                         result = false;
                         return result;
                     }
 
-                    if (!File.Exists(text3))
+                    if (!File.Exists(localPath))
                     {
-                        _lastError = "El archivo no quedó creado localmente: " + text3;
+                        _lastError = "El archivo no quedó creado localmente: " + localPath;
                         result = false;
                         return result;
                     }
 
-                    var localInfo = new FileInfo(text3);
+                    var localInfo = new FileInfo(localPath);
 
                     if (localInfo.Length != (long)expectedSize)
                     {
                         _lastError =
-                            "Tamaño incorrecto al descargar: " + text2 +
+                            "Tamaño incorrecto al descargar: " + fileName +
                             " - Remoto: " + expectedSize.ToString() + " bytes" +
                             " - Local: " + localInfo.Length.ToString() + " bytes";
 
@@ -392,17 +392,17 @@ namespace MELDEDEX
             try
             {
                 _lastError = "";
-                FtpListItem[] array = _ftp.GetListing(RemoteFolder);
-                ArrayList arrayList = new ArrayList();
-                foreach (FtpListItem ftpListItem in array)
+                FtpListItem[] items = _ftp.GetListing(RemoteFolder);
+                ArrayList files = new ArrayList();
+                foreach (FtpListItem ftpListItem in items)
                 {
                     if (ftpListItem.Type == FtpObjectType.File)
                     {
-                        arrayList.Add(ftpListItem.Name + "|" + ftpListItem.Size.ToString() + "|" + ftpListItem.Modified.ToString("yyyy-MM-dd HH:mm:ss"));
+                        files.Add(ftpListItem.Name + "|" + ftpListItem.Size.ToString() + "|" + ftpListItem.Modified.ToString("yyyy-MM-dd HH:mm:ss"));
                     }
                 }
 
-                result = (string[])arrayList.ToArray(typeof(string));
+                result = (string[])files.ToArray(typeof(string));
             }
             catch (Exception ex)
             {
@@ -804,12 +804,12 @@ namespace MELDEDEX
 
                 long expectedSize = _ftp.GetFileSize(RemoteFile, -1L);
 
-                Action<FtpProgress> obj = delegate (FtpProgress p)
+                Action<FtpProgress> progress = delegate (FtpProgress p)
                 {
-                    ProgressEventHandler progressEvent2 = ProgressEvent;
-                    if (progressEvent2 != null)
+                    ProgressEventHandler handler = ProgressEvent;
+                    if (handler != null)
                     {
-                        progressEvent2(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
+                        handler(checked((int)Math.Round(p.Progress)), p.TransferredBytes, expectedSize);
                     }
                 };
 
@@ -818,7 +818,7 @@ namespace MELDEDEX
                     RemoteFile,
                     FtpLocalExists.Overwrite,
                     FtpVerify.None | FtpVerify.Retry,
-                    obj
+                    progress
                 );
 
                 if (downloadStatus != FtpStatus.Success)
