@@ -175,7 +175,7 @@ namespace MELDEDEX
             {
                 _lastError = "";
                 _ftp?.Dispose();
-                _ftp = new FtpClient(Host, User, Password, 0, null, null);
+                _ftp = new FtpClient(Host, User, Password);
                 _ftp.Port = Port;
                 _ftp.Config.EncryptionMode = FtpEncryptionMode.Explicit;
                 if (AcceptInvalidCertificate)
@@ -230,7 +230,7 @@ namespace MELDEDEX
                     }
 
                     string fileName = _remoteFileName ?? Path.GetFileName(path);
-                    string remotePath = RemoteFolder.TrimEnd(new char[1] { '/' }) + "/" + fileName;
+                    string remotePath = RemoteFolder.TrimEnd('/') + "/" + fileName;
 
                     var localInfo = new FileInfo(path);
                     double expectedSize = localInfo.Length;
@@ -317,10 +317,10 @@ namespace MELDEDEX
                         return result;
                     }
 
-                    string fileName = remoteFile.Substring(checked(remoteFile.LastIndexOf("/") + 1));
+                    string fileName = remoteFile.Substring(remoteFile.LastIndexOf("/") + 1);
                     string localPath = Path.Combine(LocalFolder, fileName);
 
-                    double expectedSize = _ftp.GetFileSize(remoteFile, -1L);
+                    double expectedSize = _ftp.GetFileSize(remoteFile);
 
                     Action<FtpProgress> progress = delegate (FtpProgress p)
                     {
@@ -802,7 +802,7 @@ namespace MELDEDEX
                     return result;
                 }
 
-                long expectedSize = _ftp.GetFileSize(RemoteFile, -1L);
+                long expectedSize = _ftp.GetFileSize(RemoteFile);
 
                 Action<FtpProgress> progress = delegate (FtpProgress p)
                 {
