@@ -33,8 +33,6 @@ namespace MELDEDEX
 
         private ProgressEventHandler ProgressEvent;
 
-        private string _remoteFileName;
-
         public delegate void ProgressEventHandler(int Percent, double BytesTransferred, double BytesTotal);
 
         public string Host
@@ -214,6 +212,12 @@ namespace MELDEDEX
         */
         public bool UploadFiles(ref string[] LocalFiles, string RemoteFolder)
         {
+            return UploadFiles(LocalFiles, RemoteFolder, null);
+        }
+
+        //RemoteFileName, si se indica, es el nombre con que se guarda el archivo en el servidor
+        private bool UploadFiles(string[] LocalFiles, string RemoteFolder, string RemoteFileName)
+        {
             bool result;
             try
             {
@@ -229,7 +233,7 @@ namespace MELDEDEX
                         return result;
                     }
 
-                    string fileName = _remoteFileName ?? Path.GetFileName(path);
+                    string fileName = RemoteFileName ?? Path.GetFileName(path);
                     string remotePath = RemoteFolder.TrimEnd('/') + "/" + fileName;
 
                     var localInfo = new FileInfo(path);
@@ -781,10 +785,7 @@ namespace MELDEDEX
             int slash = RemoteFile.LastIndexOf("/");
             string remoteFolder = slash < 0 ? "." : RemoteFile.Substring(0, slash);
 
-            _remoteFileName = RemoteFile.Substring(slash + 1);
-            bool result = UploadFiles(ref file, remoteFolder);
-            _remoteFileName = null;
-            return result;
+            return UploadFiles(file, remoteFolder, RemoteFile.Substring(slash + 1));
         }
 
         //Descarga un solo archivo indicando RemoteFile y LocalFile
